@@ -1,0 +1,101 @@
+using System;
+using Photon.Pun;
+using Photon.Realtime;
+using PocketCart.Core;
+using UnityEngine;
+
+namespace PocketCart.Patches
+{
+    // Adds a vault's cloaked and legacy stored value to its cart screen's total.
+    internal static class CartScreenTotal
+    {
+        private static bool _warned;
+
+        /// <summary>
+        /// Runs before the screen applies the value. Screens with no registered vault show the
+        /// unchanged vanilla value.
+        /// </summary>
+        internal static void Prefix(ValueScreen __instance, ref int newValue)
+        {
+            try
+            {
+                var v = VaultRegistry.FindByScreen(__instance);
+                if (v != null) newValue += v.CloakedValue() + v.LegacyStoredValue;
+            }
+            catch (Exception e)
+            {
+                // Warns only on the first failure, since this runs on every screen update. Later
+                // failures keep the vanilla value silently.
+                if (!_warned) { _warned = true; Plugin.Log.LogWarning(
+                    "Cart screen total failed, showing the vanilla value: " + e.Message); }
+            }
+        }
+    }
+
+    // Attach a vault to every cart born in a run.
+    internal static class CartSpawnHook
+    {
+        internal static void Postfix(PhysGrabCart __instance)
+        {
+            if (!__instance) return;
+            try
+            {
+                // Only in run levels, and at most one vault per cart. The component check stops a
+                // repeated call from adding a second vault.
+                if (RunGate.IsRunLevel && !__instance.GetComponent<CartVault>())
+                {
+                    __instance.gameObject.AddComponent<CartVault>();
+                    // The PhotonView cached its RPC targets before the vault was added;
+                    // re-cache so the vault's RPCs are found.
+                    var view = __instance.GetComponent<PhotonView>();
+                    if (view) view.RefreshRpcMonoBehaviourCache();
+                }
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Could not attach a vault to cart '" +
+                                      __instance.name + "': " + e.Message);
+            }
+        }
+    }
+
+    // Send a cart or vehicle that would be despawned back to the truck instead;
+    // its vault leaves its contents behind.
+    internal static class CartRescuePatch
+    {
+        /// <summary>
+        /// Returning false skips the game's despawn. It does so only when rescue is on, the object
+        /// is a cart or vehicle, and Rescue succeeded. Otherwise the game destroys it as usual.
+        /// </summary>
+        internal static bool Prefix(PhysGrabObjectImpactDetector __instance)
+        {
+            try
+            {
+                return !CartRescue.On || !CartRescue.Protects(__instance) ||
+                       !CartRescue.Rescue(__instance.GetComponent<PhysGrabObject>());
+            }
+            catch(Exception e)
+            {
+                Plugin.Log.LogWarning("Cart rescue failed, letting the game destroy it: " + e.Message);
+                // Any exception falls back to the vanilla destroy.
+                return true;
+            }
+        }
+    }
+
+    // A player left. Master client only: schedule the release of their parked items.
+    internal static class PlayerLeftHook
+    {
+        internal static void Postfix(Player otherPlayer)
+        {
+            try
+            {
+                // The release runs as a coroutine on the persistent runner. Clients and a runner
+                // not yet created are skipped.
+                if (ModConfig.On && PhotonNetwork.IsMasterClient && Plugin.Runner != null)
+                    Plugin.Runner.StartCoroutine(LeaverItems.ReleaseAfterLeave());
+            }
+            catch(Exception e) { Plugin.Log.LogWarning("Could not schedule the leaver item release: " + e.Message); }
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+using Photon.Pun;
+using Photon.Realtime;
+using PocketCart.Core;
+using PocketCart.Patches;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace PocketCart
+{
+    [BepInPlugin("com.sybelio.pocket_cart", "Pocket Cart", "2.2.0")]
+    // Not to be loaded alongside the old pocket-dimension cart mod.
+    [BepInIncompatibility("empress.repo.pocketdimensioncart")]
+    // When RepoLateJoin is loaded, cart rescue and the leaver item release are left to it.
+    [BepInDependency("repolatejoin.unified", BepInDependency.DependencyFlags.SoftDependency)]
+    public sealed class Plugin : BaseUnityPlugin
+    {
+        internal static ManualLogSource Log;
+        internal static Runner Runner;
+        /// <summary>
+        /// Evaluated once, on first use of Plugin. The soft dependency makes RepoLateJoin load
+        /// before this plugin, so its entry is already listed when this runs.
+        /// </summary>
+        internal static readonly bool LateJoinLoaded =
+            Chainloader.PluginInfos.ContainsKey("repolatejoin.unified");
+
+        private void Awake()
+        {
+            Log = Logger;
+            // Config is bound and game members resolved before any patch is installed, because the
+            // patches read ModConfig from their first call.
+            ModConfig.Bind(Config);
+            GameAccess.Resolve();
+            PatchInstaller.InstallAll(new Harmony("com.sybelio.pocket_cart"));
+            // Hidden and kept across scene loads, so Update keeps polling the config and cart
+            // rescue in every scene.
+            var go = new GameObject("PocketCart") { hideFlags = HideFlags.HideAndDontSave };
+            DontDestroyOnLoad(go);
+            Runner = go.AddComponent<Runner>();
+            // Registered vaults never carry over from one scene into the next.
+            SceneManager.sceneLoaded += (_, mode) =>
+            {
+                // Additive loads keep the registry. Only a full scene change clears it.
+                if (mode == LoadSceneMode.Single) VaultRegistry.Reset();
+            };
+            Log.LogInfo("Pocket Cart 2.2.0 ready - tiny cart-local storage" +
+                        " (host-authoritative)." +
+                        (LateJoinLoaded
+                            ? " RepoLateJoin found: cart rescue / leaver items left to it."
+                            : ""));
+        }
+    }
+
+    internal sealed class Runner : MonoBehaviour
+    {
+        private void Update()
+        {
+            // Unscaled time keeps polling even while the game's time scale is zero.
+            ModConfig.TickReload(Time.unscaledTime);
+            CartRescue.Tick();
+        }
+    }
+}
