@@ -38,13 +38,18 @@ namespace PocketCart
             PatchInstaller.InstallAll(new Harmony("com.sybelio.pocket_cart"));
             // Hidden and kept across scene loads, so Update keeps polling the config and cart
             // rescue in every scene.
+            // HideAndDontSave together with DontDestroyOnLoad keeps the runner alive, and its
+            // ticks running, across scene changes.
             var go = new GameObject("PocketCart") { hideFlags = HideFlags.HideAndDontSave };
             DontDestroyOnLoad(go);
             Runner = go.AddComponent<Runner>();
             // Registered vaults never carry over from one scene into the next.
+            // Vault bookkeeping is cleared on every single-mode scene load.
             SceneManager.sceneLoaded += (_, mode) =>
             {
                 // Additive loads keep the registry. Only a full scene change clears it.
+                // Additive loads keep the registry, because the level that owns the vaults is
+                // still loaded.
                 if (mode == LoadSceneMode.Single) VaultRegistry.Reset();
             };
             Log.LogInfo("Pocket Cart 2.2.0 ready - tiny cart-local storage" +
@@ -55,6 +60,7 @@ namespace PocketCart
         }
     }
 
+    // Hosts the per-frame rescue tick and the leaver item coroutine.
     internal sealed class Runner : MonoBehaviour
     {
         private void Update()

@@ -2,6 +2,7 @@ namespace PocketCart;
 
 /// <summary>
 /// Guid must stay fixed across releases so BepInEx dependencies keep matching.
+/// Guid and Version identify this plugin. The last two are other plugins' IDs.
 /// </summary>
 internal static class PluginInfo
 {

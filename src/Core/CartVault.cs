@@ -6,7 +6,7 @@ namespace PocketCart.Core
 {
     // Keeps one cart's loot inside the bay that is already part of the game's
     // cart model.
-    internal sealed class CartVault : MonoBehaviour
+    internal sealed partial class CartVault : MonoBehaviour
     {
         private const float IntakeScanInterval = 0.1f;
         private const float IntakeSettleSeconds = 0.25f;
@@ -67,6 +67,7 @@ namespace PocketCart.Core
         [PunRPC]
         private void PocketDimensionSyncStoredTotals(int count, int value, PhotonMessageInfo info = default(PhotonMessageInfo))
         {
+            // Only the master client may set the stored totals.
             if (!SemiFunc.IsMultiplayer() || info.Sender == PhotonNetwork.MasterClient)
             {
                 _legacyStoredValue = Mathf.Max(0, value);
@@ -79,6 +80,7 @@ namespace PocketCart.Core
             _cartBody = GetComponent<PhysGrabObject>();
             _equip = GetComponent<ItemEquippable>();
             _cartRooms = GetComponent<RoomVolumeCheck>();
+            // The prefab's own "In Cart" child serves as the bay.
             _bay = transform.Find("In Cart");
             var view = GetComponent<PhotonView>();
             ViewId = view ? view.ViewID : 0;
@@ -190,6 +192,7 @@ namespace PocketCart.Core
                 }
                 else
                 {
+                    // Intake only runs while the cart is docked.
                     _settleSince.Clear();
                 }
             }
@@ -203,15 +206,6 @@ namespace PocketCart.Core
         }
 
         // ---- Per-client body update ---------------------------------------
-
-        private void RefreshCloaks(float now)
-        {
-        }
-
-        internal int CloakedValue()
-        {
-            return 0;
-        }
 
         private static int ValueOf(PhysGrabObject item)
         {
@@ -341,6 +335,7 @@ namespace PocketCart.Core
             {
                 return;
             }
+            // Only enemies whose impact detector places them in this cart are killed.
             var detector = item.GetComponent<PhysGrabObjectImpactDetector>();
             if (!detector || !detector.inCart)
             {
@@ -378,6 +373,7 @@ namespace PocketCart.Core
             {
                 return false;
             }
+            // `grabbed` alone is not a full hold check, so the grabbing players count too.
             bool held = item.grabbed;
             foreach (var grabber in item.playerGrabbing)
             {
@@ -398,6 +394,7 @@ namespace PocketCart.Core
             {
                 return false;
             }
+            // The game's own in-cart flag decides which cart an item belongs to.
             var detector = item.GetComponent<PhysGrabObjectImpactDetector>();
             if (!detector || !detector.inCart)
             {
@@ -415,6 +412,7 @@ namespace PocketCart.Core
             var valuable = item.GetComponent<ValuableObject>();
             if (valuable)
             {
+                // Valuables wait until their dollar value is set and no valuable box claims them.
                 return GameAccess.DollarValueReady(valuable) && GameAccess.DollarValue(valuable) > 0 && !GameAccess.IsClaimedByValuableBox(item);
             }
             var box = item.GetComponent<ItemValuableBox>();
@@ -594,6 +592,9 @@ namespace PocketCart.Core
             _carrier.Detach();
         }
 
+        /// <summary>
+        /// On the host, drops the stored items at the extraction point while the cart is in it.
+        /// </summary>
         internal void LeaveContentsAtExtraction()
         {
             if (_ready && RunGate.IsHost && _inExtraction)

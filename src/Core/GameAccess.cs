@@ -10,8 +10,15 @@ namespace PocketCart.Core
     // strict about the few access points everything else depends on, and
     // optional about the handful of exact conditions used only to choose not to
     // touch an item.
+    //
+    // All game member access goes here. Two kinds are bound once:
+    //
+    //   required - the mod cannot work without them. If one is missing, no patch is installed at all.
+    //   optional - good to have. If one is missing, only that one check is skipped.
     internal static class GameAccess
     {
+        // Bound once in Resolve and never rebound. The first three are required, and the rest may be
+        // null when their field is missing.
         private static AccessTools.FieldRef<PhysGrabInCart, List<PhysGrabInCart.CartObject>> _cartEntries;
         private static AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabCart> _detectorCart;
         private static AccessTools.FieldRef<ValuableObject, float> _dollarValue;
@@ -29,13 +36,19 @@ namespace PocketCart.Core
 
         internal static bool Ready { get; private set; }
 
+        // Call this before PatchInstaller.InstallAll, since that method reads Ready. Optional members
+        // are bound only after the required ones succeed.
         internal static void Resolve()
         {
+            // Required members. Optional members are bound separately afterwards,
+            // and the check each one serves is skipped when it is missing.
             try
             {
                 _cartEntries = AccessTools.FieldRefAccess<PhysGrabInCart, List<PhysGrabInCart.CartObject>>("inCartObjects");
                 _detectorCart = AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, PhysGrabCart>("currentCart");
                 _dollarValue = AccessTools.FieldRefAccess<ValuableObject, float>("dollarValueCurrent");
+                // FieldRefAccess can also fail by throwing, which the catch below handles. In either
+                // case Ready ends up false.
                 Ready = _cartEntries != null && _detectorCart != null && _dollarValue != null;
             }
             catch (Exception e)
@@ -49,6 +62,8 @@ namespace PocketCart.Core
                 return;
             }
 
+            // Each optional binding fails on its own. One missing field logs a warning and leaves only
+            // that accessor null.
             _dollarValueReady = Optional<ValuableObject, bool>("dollarValueSet");
             _equipping = Optional<ItemEquippable, bool>("isEquipping");
             _unequipping = Optional<ItemEquippable, bool>("isUnequipping");
@@ -59,15 +74,20 @@ namespace PocketCart.Core
             _enemyDead = Optional<EnemyHealth, bool>("dead");
             _hostKinematic = Optional<PhysGrabObject, bool>("isKinematic");
             _allBodies = Optional<RoundDirector, List<PhysGrabObject>>("physGrabObjects");
+
+            // Optional as well: when it is missing, IsClaimedByValuableBox always answers false.
             _boxClaims = AccessTools.Field(typeof(ItemValuableBox), "claimedValuables");
         }
 
+        // Kills an enemy. Returns true only when the death is final.
         // Deals more than both the current and the declared maximum health so the
         // hit always kills. Returns false when a field is missing or the enemy is
         // already dead.
 
         internal static bool KillEnemy(Enemy enemy)
         {
+            // A missing optional health field means no enemy can be killed, so this returns false
+            // instead of throwing.
             if (!enemy || _enemyHealth == null || _enemyHealthCurrent == null || _enemyDead == null)
             {
                 return false;
@@ -83,6 +103,9 @@ namespace PocketCart.Core
             {
                 return false;
             }
+
+            // The damage exceeds both the current and the maximum health. For example, with current 40
+            // and maximum 100 the hit is 101, so no rounding or cap can leave the enemy alive.
             int amount = Math.Max(currentHealth, health.health) + 1;
             health.Hurt(amount, Vector3.up);
             return true;
@@ -100,11 +123,14 @@ namespace PocketCart.Core
             return detector ? _detectorCart(detector) : null;
         }
 
+        // The float value is truncated, not rounded, so 99.9 becomes 99. A missing valuable counts as
+        // 0.
         internal static int DollarValue(ValuableObject valuable)
         {
             return valuable ? (int)_dollarValue(valuable) : 0;
         }
 
+        // When the flag field is missing, every value is treated as ready rather than blocking on it.
         internal static bool DollarValueReady(ValuableObject valuable)
         {
             return _dollarValueReady == null || _dollarValueReady(valuable);
@@ -115,8 +141,11 @@ namespace PocketCart.Core
             return (_equipping != null && _equipping(equip)) || (_unequipping != null && _unequipping(equip));
         }
 
+        // Marks the detector as sitting in the given cart and sets its in-cart timer to the given seconds.
         internal static void HoldInCart(PhysGrabObjectImpactDetector detector, PhysGrabCart cart, float seconds)
         {
+            // The cart is not written here unless the timer can be written as well, so the detector is
+            // never left half-marked.
             if (detector && _inCartTimer != null)
             {
                 _detectorCart(detector) = cart;
@@ -125,6 +154,7 @@ namespace PocketCart.Core
         }
 
         // null when the field layout is unknown.
+        // A null result means the state is unknown, which is different from false.
 
         internal static bool? HostKinematic(PhysGrabObject body)
         {
@@ -149,6 +179,7 @@ namespace PocketCart.Core
         }
 
         // A valuable claimed by a value box belongs to the box, not to this cart's vault.
+        // True when a valuable box has marked this item as claimed.
 
         internal static bool IsClaimedByValuableBox(PhysGrabObject item)
         {
@@ -158,6 +189,8 @@ namespace PocketCart.Core
             }
             try
             {
+                // The field is read as static (null instance). Any other type, or a read that throws,
+                // counts as not claimed.
                 var claimed = _boxClaims.GetValue(null) as HashSet<PhysGrabObject>;
                 return claimed != null && claimed.Contains(item);
             }
@@ -167,6 +200,7 @@ namespace PocketCart.Core
             }
         }
 
+        // Binds an optional member, or returns null when it is missing.
         private static AccessTools.FieldRef<T, F> Optional<T, F>(string field) where T : class
         {
             try

@@ -7,6 +7,10 @@ using UnityEngine;
 
 namespace PocketCart.Core
 {
+    // Clears what a leaving player left behind: their equipped items drop into the truck (or next to the host)
+    // and their inventory slot records are emptied.
+    //
+    // Host only. Skipped entirely when RepoLateJoin is installed, because that mod handles leavers itself.
     /// <summary>Whatever a player held when they left the run went down with them: the item stayed behind at their spot in the level nobody can reach again. This puts it back in the truck the way normal extraction would.</summary>
     internal static class LeaverItems
     {
@@ -22,12 +26,14 @@ namespace PocketCart.Core
         /// </summary>
         internal static IEnumerator ReleaseAfterLeave()
         {
+            // Half a second's wait so the game's own leave handling runs first.
             // The room needs a moment to finish removing the player before
             // anything else can be touched, or the scan below sees them again.
             yield return new WaitForSeconds(0.5f);
             ReleaseOrphans();
         }
 
+        // Returns how many items were moved. Safe to call repeatedly: each sweep only sees what is still there.
         /// <summary>
         /// Returns how many items were moved. Every refusal below also returns 0, so a caller
         /// cannot tell a skipped scan from one that found nothing.
@@ -35,6 +41,8 @@ namespace PocketCart.Core
         internal static int ReleaseOrphans()
         {
             // Both the master toggle and this setting must allow it; RepoLateJoin decides for itself when installed.
+            // This check comes before the network checks, so with RepoLateJoin loaded nothing here
+            // runs at all.
             if (!ModConfig.On || Plugin.LateJoinLoaded || !ModConfig.ReturnLeaverItems.Value)
             {
                 return 0;
@@ -47,6 +55,7 @@ namespace PocketCart.Core
                 return 0;
             }
 
+            // Not in menus, the shop or the arena.
             // The shop is a level of its own: once a run ends and everyone is back there, an equipped item is someone renting a cart, not a leaver.
             if (RunManager.instance == null || SemiFunc.MenuLevel() || SemiFunc.RunIsShop() || SemiFunc.RunIsArena())
             {
@@ -72,6 +81,8 @@ namespace PocketCart.Core
             {
                 // An equipped item whose owner avatar no longer resolves is taken to belong to a
                 // player who left.
+                // Only items that are still equipped but have no owner avatar count as orphans. Items
+                // held by present players are skipped.
                 if (item != null && item.IsEquipped() && item.GetOwnerPlayerAvatar() == null)
                 {
                     PhotonView view = item.GetComponent<PhotonView>();
@@ -83,6 +94,8 @@ namespace PocketCart.Core
                         continue;
                     }
 
+                    // An equipped item without an owner: set its state on everyone, mark it force-unequipped and
+                    // stop its deactivate reset before moving it.
                     // Nobody else clears the stale equip record once the player is gone.
                     view.RPC("RPC_UpdateItemState", RpcTarget.All, new object[] { 3, -1, local.photonView.ViewID });
 
@@ -91,9 +104,12 @@ namespace PocketCart.Core
 
                     // Raise each further item a little so several returned at once
                     // don't land inside each other.
+                    // Each moved item is lifted 0.3 m more than the one before, so items 0, 1 and 2 sit at
+                    // 0, 0.3 and 0.6 m and do not overlap.
                     float lift = 0.3f * rescued.Count;
 
                     // Reports false if the truck isn't ready, in which case it goes next to the host.
+                    // When the truck cannot take the item, it falls back to the point beside the host.
                     if (!CartRescue.MoveToTruck(body, lift))
                     {
                         // The fallback uses the same lift. For example, the third rescued item
@@ -121,6 +137,7 @@ namespace PocketCart.Core
             return rescued.Count;
         }
 
+        // Frees this item's inventory slot records, but forgets nothing about anyone still in the session.
         /// <summary>The host records which inventory slot an item occupies, keyed by
         /// the item's instance name — and only clears that record from an unequip of
         /// a live player. With the player gone, the object is destroyed but the
@@ -154,6 +171,8 @@ namespace PocketCart.Core
 
             // Slot records hold the hash of the instance name, not the name itself, so the
             // comparison uses the same GetHashCode.
+            // This must match how the slot records store item identity. string.GetHashCode is only
+            // stable within one process.
             int hash = key.GetHashCode();
             Dictionary<string, int>[] slots = { stats.playerInventorySpot1, stats.playerInventorySpot2, stats.playerInventorySpot3 };
             for (int slot = 0; slot < slots.Length; slot++)
@@ -162,6 +181,8 @@ namespace PocketCart.Core
                 // enumerated.
                 foreach (KeyValuePair<string, int> recorded in new List<KeyValuePair<string, int>>(slots[slot]))
                 {
+                    // A slot is cleared only when it both holds this item and is keyed to someone no
+                    // longer in PlayerList.
                     if (recorded.Value == hash && !remaining.Contains(recorded.Key))
                     {
                         // Writes an empty entry for the departed player in this slot.
@@ -171,6 +192,7 @@ namespace PocketCart.Core
             }
         }
 
+        // A point one metre in front of the host and half a metre up.
         private static Vector3 NextToHost(PlayerAvatar host)
         {
             Transform t = host.transform;

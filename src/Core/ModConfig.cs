@@ -6,6 +6,9 @@ using BepInEx.Configuration;
 
 namespace PocketCart.Core
 {
+    // Settings language is independent of the game language. English, Korean and Japanese are all shipped, and
+    // the choice can be changed later in REPOConfig. Changing it re-labels the existing entries, so it applies
+    // at once without a restart.
     /// <summary>PocketCart's own settings, with keys and descriptions in English, Korean or Japanese.</summary>
     internal static class ModConfig
     {
@@ -18,6 +21,7 @@ namespace PocketCart.Core
         private const string Protection = "Protection";
 
         // Names used before settings moved to one shared section per category.
+        // Sections used by earlier versions. A value found under them is carried over.
         private const string OldCart = "Cart / 카트";
         private const string OldProtection = "Protection / 보호";
 
@@ -53,6 +57,8 @@ namespace PocketCart.Core
         }
 
         private static readonly List<Named> Localized = new List<Named>();
+        // Replacing an entry's definition and description goes through private members. Where any of them is
+        // missing the re-labelling is skipped instead of failing.
         private static readonly PropertyInfo EntriesProperty = typeof(ConfigFile).GetProperty("Entries", BindingFlags.Instance | BindingFlags.NonPublic);
         /// <summary>
         /// Definition and Description are written through their backing fields. If either lookup
@@ -67,9 +73,12 @@ namespace PocketCart.Core
         /// <summary>Game-thread reload poll; call once per frame.</summary>
         internal static void TickReload(float now) => _reload?.Tick(now);
 
+        // Binds every setting under the chosen language's name and carries over a value saved under another
+        // language's name or an older section.
         internal static void Bind(ConfigFile cfg)
         {
             _file = cfg;
+            // This makes Bind repeatable without duplicate entries in the re-label list.
             Localized.Clear();
 
             // Keys this file already holds, remembered before binding so a setting's
@@ -77,6 +86,8 @@ namespace PocketCart.Core
             var entries = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.NonPublic);
             // Values read from the file that no bound setting has claimed yet. If the property
             // cannot be read this is null, and no old value is carried over.
+            // Values in the file that no entry is bound to yet. The property is reached reflectively, so a
+            // BepInEx that renames it only loses the carrying over.
             _saved = entries?.GetValue(cfg) as Dictionary<ConfigDefinition, string>;
 
             // Nothing is written while the settings are bound; the file is saved once afterwards.
@@ -84,11 +95,14 @@ namespace PocketCart.Core
             cfg.SaveOnConfigSet = false;
             try
             {
+                // The language key stays fixed in all three languages, so it is never re-labelled and
+                // always found.
                 Language = cfg.Bind(LanguageSection, "Language", Languages[0],
                     new ConfigDescription("Language of these settings. Applied at once; reopen the REPOConfig mod list to see it. / 설정 언어입니다. 바로 적용되며, REPOConfig 모드 목록을 다시 열면 보입니다. / 設定の言語です。すぐに反映され、REPOConfigのMOD一覧を開き直すと表示されます。", new AcceptableValueList<string>(Languages)));
                 // A saved language that is not in the list falls back to index 0 (English) instead
                 // of -1.
                 _lang = Math.Max(0, Array.IndexOf(Languages, Language.Value));
+                // Bind reads _lang, so _lang must be set first.
                 Enabled = Bind("PocketCart", L("Enabled", "포켓 카트 사용", "ポケットカートを有効化"), true,
                     L("Enable all Pocket Cart features. Applied live. Off pauses collection, enemy killing, rescue, item return and cosmetic priority. Already stored money and boxes remain safe and saleable.",
                         "PocketCart 전체 기능을 사용합니다. 즉시 적용됩니다. 끄면 수집·몬스터 처리·구조·아이템 회수·코스메틱 우선 추출을 중단합니다. 이미 보관한 돈과 박스는 유지되며 판매할 수 있습니다.",
@@ -119,6 +133,7 @@ namespace PocketCart.Core
             cfg.Save();
 
             // A language change renames and re-describes the bound settings.
+            // Re-label the existing entries in place instead of rebinding them.
             Language.SettingChanged += (_, __) => ApplyLanguage();
             // Incremented atomically because ActivationRevision is read with Volatile, possibly
             // from another thread.
@@ -136,6 +151,8 @@ namespace PocketCart.Core
             var entries = EntriesProperty?.GetValue(_file) as Dictionary<ConfigDefinition, ConfigEntryBase>;
             // Returns when the language is unchanged, or when the reflection lookups failed. In
             // that case the keys stay in the old language.
+            // When the private members are missing, the language value still changes but the labels
+            // stay as they are.
             if (lang == _lang || entries == null || DefinitionField == null || DescriptionField == null)
             {
                 return;
@@ -160,8 +177,12 @@ namespace PocketCart.Core
             Plugin.Log.LogInfo("Settings language: " + Languages[lang] + ".");
         }
 
+        /// <summary>
+        /// The order must match Languages: English, Korean, Japanese.
+        /// </summary>
         private static string[] L(string english, string korean, string japanese) => new[] { english, korean, japanese };
 
+        // Builds definitions for the given keys in one section.
         private static ConfigDefinition[] Old(string section, params string[] keys)
         {
             var definitions = new ConfigDefinition[keys.Length];
@@ -178,9 +199,12 @@ namespace PocketCart.Core
             var key = new ConfigDefinition(section, keys[_lang]);
             // True when the file already has a value under the current language's key. That value
             // wins over any alias.
+            // This is checked before the loop below removes entries from _saved.
             bool migrated = _saved != null && _saved.ContainsKey(key);
 
             // This setting's keys in every language first, then its older keys.
+            // Every name the file may hold this entry under: each language's key, then the older ones.
+            // The first saved value found is carried over; all of them are dropped from the file.
             var alias = new List<ConfigDefinition>(Old(section, keys));
             alias.AddRange(before);
             string orphan = null;
@@ -188,8 +212,10 @@ namespace PocketCart.Core
             // order (other languages, then older keys), supplies the value.
             foreach (var definition in alias)
             {
+                // The current name is skipped so its own saved value is not dropped from the file.
                 if (!definition.Equals(key) && _saved != null && _saved.TryGetValue(definition, out string text2))
                 {
+                    // The first match wins. Language keys are tried before the older section names.
                     orphan ??= text2;
                     _saved.Remove(definition);
                 }
@@ -200,6 +226,7 @@ namespace PocketCart.Core
             var entry = _file.Bind(key, value, new ConfigDescription(text[_lang]));
 
             // A value saved under another key seeds the new key unless it already has its own.
+            // A value already saved under the current name takes precedence over a carried one.
             if (!migrated && orphan != null)
             {
                 // SetSerializedValue parses the saved text as this setting's type.

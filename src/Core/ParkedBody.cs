@@ -4,6 +4,10 @@ using UnityEngine;
 
 namespace PocketCart.Core
 {
+    // Holds a body kinematic and still until it is released.
+    //
+    // While held, the rigidbody's velocity is zeroed, it is made kinematic and interpolation is switched off;
+    // on release the previous interpolation is restored and the body is woken at rest.
     /// <summary>
     /// Keeps an item's rigidbody frozen while it is parked, and restores its interpolation and
     /// physics on release. The component is added on the first Hold and reused after that.
@@ -31,6 +35,7 @@ namespace PocketCart.Core
 
         internal static void Hold(PhysGrabObject item)
         {
+            // At most one ParkedBody is kept per object. Repeated Hold calls reuse it.
             ParkedBody parked = item.GetComponent<ParkedBody>();
             if (!parked)
             {
@@ -40,6 +45,7 @@ namespace PocketCart.Core
             parked.Engage();
         }
 
+        // Releases a held body so it moves freely again.
         internal static void Free(PhysGrabObject item)
         {
             ParkedBody parked = item.GetComponent<ParkedBody>();
@@ -65,6 +71,7 @@ namespace PocketCart.Core
             }
 
             // Saved before it is overwritten below, so Release can put it back.
+            // The previous interpolation is captured before freezing, so Release can restore it.
             _interpolation = body.interpolation;
             Freeze(body);
 
@@ -83,6 +90,7 @@ namespace PocketCart.Core
             }
 
             // Cleared first, so this component stops holding even when the body has vanished.
+            // The flag is cleared even when the rigidbody is gone, so LateUpdate stops refreezing.
             Holding = false;
             Rigidbody body = Body;
             if (!body)
@@ -94,6 +102,7 @@ namespace PocketCart.Core
 
             // Kinematic bodies ignore gravity, so switching back has to be paired
             // with an explicit wake-up or the object floats where it was parked.
+            // The body is made dynamic again at rest. Any velocity from before the hold is discarded.
             body.isKinematic = false;
             // Zeroed so the freed body starts at rest.
             body.velocity = Vector3.zero;
@@ -101,6 +110,7 @@ namespace PocketCart.Core
             body.WakeUp();
         }
 
+        // Re-freezes the body whenever something else made it dynamic while held.
         private void LateUpdate()
         {
             if (!Holding)
@@ -121,6 +131,8 @@ namespace PocketCart.Core
         private static void Freeze(Rigidbody rb)
         {
             // Clear any motion first so none is left over when the body is freed.
+            // Velocity is set only while the body is dynamic, because setting it on a kinematic body
+            // has no effect.
             if (!rb.isKinematic)
             {
                 rb.velocity = Vector3.zero;

@@ -1,13 +1,14 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using PocketCart.Cart;
 using PocketCart.Patches;
-using PocketCart.Tiny;
 using UnityEngine;
 
 namespace PocketCart.Core
 {
+    // One place that installs the mod's own patches, each with its own target check.
+    //
+    // A missing target is skipped rather than fatal, so the other patches still install.
     internal static class PatchInstaller
     {
         /// <summary>
@@ -17,6 +18,7 @@ namespace PocketCart.Core
         internal static void InstallAll(Harmony harmony)
         {
             // Without game access nothing is patched, TinyHooks included.
+            // No fields bound means the patches could not work - installing anyway would misbehave.
             if (!GameAccess.Ready)
             {
                 Plugin.Log.LogError("Game access is not ready, no patches installed.");
@@ -27,6 +29,8 @@ namespace PocketCart.Core
             // patches after it.
             TinyHooks.Install(harmony);
 
+            // Each Apply call is independent. A failure is logged, and the remaining patches are still
+            // tried.
             Apply(harmony, "Pocket Dimension Cart host value (ValueScreen.UpdateValue)",
                 AccessTools.Method(typeof(ValueScreen), "UpdateValue"),
                 prefix: Method(typeof(CartScreenTotal), nameof(CartScreenTotal.Prefix)));
@@ -35,6 +39,7 @@ namespace PocketCart.Core
                 AccessTools.Method(typeof(PhysGrabCart), "Start"),
                 postfix: Method(typeof(CartSpawnHook), nameof(CartSpawnHook.Postfix)));
 
+            // Cart rescue - sends carts the game would destroy back to the truck instead.
             Apply(harmony, "Rescue carts (PhysGrabObjectImpactDetector.DestroyObject)",
                 AccessTools.Method(typeof(PhysGrabObjectImpactDetector), "DestroyObject"),
                 prefix: Method(typeof(CartRescuePatch), nameof(CartRescuePatch.Prefix)));
@@ -76,6 +81,9 @@ namespace PocketCart.Core
         private static HarmonyMethod Method(Type type, string name)
         {
             MethodInfo method = AccessTools.Method(type, name);
+
+            // The patch's own name is a constant, so a missing method is a programming error and not something
+            // a game update can cause.
             if (method == null)
             {
                 throw new InvalidOperationException("Patch method not found: " + type.Name + "." + name);

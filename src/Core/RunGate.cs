@@ -2,6 +2,10 @@ using UnityEngine;
 
 namespace PocketCart.Core
 {
+    // Whether a run level is active. Gameplay patches check this first - outside a round the vault,
+    // value redirection and cart rescue must do nothing.
+    //
+    // Refreshed once per frame, so a scene swap to the shop is seen on the next frame.
     /// <summary>Context gate, evaluated at most once per frame.</summary>
     internal static class RunGate
     {
@@ -69,6 +73,7 @@ namespace PocketCart.Core
             _frame = frame;
 
             // Default to the closed state, so a missing RunManager never reads as still inside a run.
+            // Everything resets to false first, so an early return or a throw reports "not in a run".
             _runLevel = false;
             _generated = false;
             _host = false;
@@ -89,6 +94,8 @@ namespace PocketCart.Core
                 }
 
                 _runLevel = true;
+                // Host and playing states are evaluated only inside a run level. Outside one they stay
+                // false.
                 // A run level can be reported before generation finishes; InRunLevel and Playing
                 // also require this flag.
                 _generated = LevelGenerator.Instance != null && LevelGenerator.Instance.Generated;

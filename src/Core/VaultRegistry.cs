@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PocketCart.Cart;
 using Photon.Pun;
 using UnityEngine;
 
@@ -7,9 +6,14 @@ namespace PocketCart.Core
 {
     /// <summary>
     /// Cart bookkeeping: which vault belongs to a value screen and which vault holds an item.
+    /// Finds the cart vault that owns a scene object. Static and global rather
+    /// than per-cart.
     /// </summary>
     internal static class VaultRegistry
     {
+        /// <summary>
+        /// All maps are keyed by Unity instance IDs, which stay valid only while the objects live.
+        /// </summary>
         // ValueScreen InstanceID -> vault.
         private static readonly Dictionary<int, CartVault> ByScreen = new Dictionary<int, CartVault>();
         // Carted item InstanceID -> vault.
@@ -35,6 +39,8 @@ namespace PocketCart.Core
         /// </summary>
         internal static void Unregister(CartVault vault)
         {
+            // A vault may own several keys, so values are matched, not keys. Intake locks are left to
+            // expire.
             RemoveValue(ByScreen, vault);
             RemoveValue(Holders, vault);
         }
@@ -66,6 +72,7 @@ namespace PocketCart.Core
             // An expired lock is removed during the check; Remove returns true, so the negation
             // makes the result false. For a lock until 10.0: at 9.5 the result is true, and at
             // 10.0 it is false and the entry is gone.
+            // Expired locks are dropped lazily here, on the first query after they lapse.
             return IntakeLocks.TryGetValue(item.GetInstanceID(), out float until)
                 && (now < until || !IntakeLocks.Remove(item.GetInstanceID()));
         }

@@ -20,12 +20,16 @@ namespace PocketCart.Patches
             try
             {
                 var v = VaultRegistry.FindByScreen(__instance);
+                // The legacy stored value is added on top of the cloaked value, so both count
+                // toward the total the screen shows.
                 if (v != null) newValue += v.CloakedValue() + v.LegacyStoredValue;
             }
             catch (Exception e)
             {
                 // Warns only on the first failure, since this runs on every screen update. Later
                 // failures keep the vanilla value silently.
+                // Only the first failure is logged, because this prefix runs on every screen
+                // update and would otherwise flood the log.
                 if (!_warned) { _warned = true; Plugin.Log.LogWarning(
                     "Cart screen total failed, showing the vanilla value: " + e.Message); }
             }
@@ -42,6 +46,9 @@ namespace PocketCart.Patches
             {
                 // Only in run levels, and at most one vault per cart. The component check stops a
                 // repeated call from adding a second vault.
+                // Carts in the menu or the shop get no vault.
+                // A second vault is never added, even if the spawn hook fires more than once for
+                // the same cart.
                 if (RunGate.IsRunLevel && !__instance.GetComponent<CartVault>())
                 {
                     __instance.gameObject.AddComponent<CartVault>();
@@ -61,6 +68,8 @@ namespace PocketCart.Patches
 
     // Send a cart or vehicle that would be despawned back to the truck instead;
     // its vault leaves its contents behind.
+    // Instead of letting the game destroy a cart or vehicle that fell into a death pit,
+    // it is moved to the truck. Disabled with RepoLateJoin, which handles carts itself.
     internal static class CartRescuePatch
     {
         /// <summary>
@@ -71,6 +80,8 @@ namespace PocketCart.Patches
         {
             try
             {
+                // Returning false skips the game's destroy only when the move to the truck
+                // succeeded; in every other case the original method runs.
                 return !CartRescue.On || !CartRescue.Protects(__instance) ||
                        !CartRescue.Rescue(__instance.GetComponent<PhysGrabObject>());
             }
@@ -84,6 +95,7 @@ namespace PocketCart.Patches
     }
 
     // A player left. Master client only: schedule the release of their parked items.
+    // When a player leaves, the host releases the items they still held.
     internal static class PlayerLeftHook
     {
         internal static void Postfix(Player otherPlayer)
@@ -92,6 +104,8 @@ namespace PocketCart.Patches
             {
                 // The release runs as a coroutine on the persistent runner. Clients and a runner
                 // not yet created are skipped.
+                // Only the master client releases leaver items, so clients do not race the host
+                // over the same objects.
                 if (ModConfig.On && PhotonNetwork.IsMasterClient && Plugin.Runner != null)
                     Plugin.Runner.StartCoroutine(LeaverItems.ReleaseAfterLeave());
             }
