@@ -24,7 +24,6 @@ namespace PocketCart.Tests
             // The runner outlives a scene load and still polls the settings file.
             SceneManager.LoadScene("Level - Other", LoadSceneMode.Single);
             Assert.True(Plugin.Runner);
-            File.AppendAllText(Host.ConfigPath, "");
             string text = File.ReadAllText(Host.ConfigPath).Replace("Enabled = true", "Enabled = false");
             File.WriteAllText(Host.ConfigPath, text);
             Host.Run(1.2f);
