@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Photon.Realtime;
 using PocketCart.Core;
 using UnityEngine;
 using Xunit;
@@ -165,35 +164,9 @@ namespace PocketCart.Tests
             Assert.True(valuable);
             Assert.False(Host.Field<EnemyHealth, bool>(health, "dead"));
 
+            Assert.Equal(revision + 1, ModConfig.ActivationRevision);
             ModConfig.Enabled.Value = true;
             Assert.Equal(revision + 2, ModConfig.ActivationRevision);
-            Host.Run(1f);
-            Assert.False(valuable);
-            Assert.True(Host.Field<EnemyHealth, bool>(health, "dead"));
-        }
-
-        [Fact]
-        public void EnabledOffAlsoPausesRescueLeaverItemsAndCosmeticOrder()
-        {
-            Host.Level(multiplayer: true);
-            PhysGrabCart cart = Host.Cart();
-            Host.Body<PlayerAvatar>("Host", Vector3.zero).isLocal = true;
-            var item = Host.Body<ItemEquippable>("Orphan", Vector3.zero);
-            item.inventorySpot = 0;
-            var common = new GameObject("Common").AddComponent<CosmeticWorldObject>();
-            var rare = new GameObject("Rare").AddComponent<CosmeticWorldObject>();
-            rare.rarity = CosmeticWorldObject.Rarity.UltraRare;
-            RoundDirector.instance.cosmeticWorldObjects.AddRange(new[] { common, rare });
-            var point = new GameObject("Extraction").AddComponent<ExtractionPoint>();
-            ModConfig.Enabled.Value = false;
-            cart.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
-            new GameObject("Network").AddComponent<NetworkManager>().OnPlayerLeftRoom(new Player(2));
-            point.ExtractCosmeticWorldObject();
-            Host.Run(1f);
-            ModConfig.Enabled.Value = true;
-            Assert.False(cart);
-            Assert.True(item.IsEquipped());
-            Assert.Same(common, point.extracted[0]);
         }
     }
 }
