@@ -58,7 +58,6 @@ namespace BepInEx
     /// <summary>A loaded plug-in as the chainloader lists it.</summary>
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

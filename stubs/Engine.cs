@@ -24,7 +24,6 @@ namespace UnityEngine
         /// <summary>Advances Time and runs one frame.</summary>
         public static void Frame(float seconds = 1f / 60f)
         {
-            Time.deltaTime = seconds;
             Time.time += seconds;
             Time.unscaledTime += seconds;
             Time.frameCount++;

@@ -37,10 +37,8 @@ public class GameDirector : MonoBehaviour
     public enum gameState
     {
         Load,
-        Start,
         Main,
-        Outro,
-        End
+        Outro
     }
 
     public static GameDirector instance;
@@ -101,8 +99,6 @@ public class PhysGrabObject : MonoBehaviour
     /// <summary>Whether impacts may not destroy it now.</summary>
     public bool Indestructible => Time.time < indestructibleUntil;
 
-    public bool DeactivateResetOverridden => deactivateResetOverridden;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => rb = GetComponent<Rigidbody>();
 
@@ -135,8 +131,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     private PhysGrabCart currentCart;
     private float timerInCart;
     private float impactDisabledUntil;
-
-    public bool ImpactDisabled => Time.time < impactDisabledUntil;
 
     internal void EnterCart(PhysGrabCart cart)
     {
@@ -455,10 +449,11 @@ public class PlayerAvatar : MonoBehaviour
 
 public class NetworkManager : MonoBehaviour
 {
-    public Player lastLeft;
-
+    /// <summary>The game's own handling of a player who left the room is not stood in for.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnPlayerLeftRoom(Player otherPlayer) => lastLeft = otherPlayer;
+    public void OnPlayerLeftRoom(Player otherPlayer)
+    {
+    }
 }
 
 public class ExtractionPoint : MonoBehaviour

@@ -23,8 +23,7 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
-        MasterClient
+        Others
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -104,10 +103,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             Sent.Add((methodName, target, parameters));
-            if (target == RpcTarget.Others || target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient && PhotonNetwork.InRoom)
-            {
-                return;
-            }
+            if (target == RpcTarget.Others) return;
             if (_rpcTargets == null) RefreshRpcMonoBehaviourCache();
             foreach (MonoBehaviour mb in _rpcTargets)
             {

@@ -300,10 +300,6 @@ namespace UnityEngine
 
         public Transform root => _parent == null ? this : _parent.root;
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public Vector3 position
         {
             get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
@@ -447,7 +443,6 @@ namespace UnityEngine
     {
         public Collider collider;
         public float distance;
-        public Vector3 point;
     }
 
     /// <summary>Layer names of this stand-in: Unity's built-in ones and the game's trigger layer.</summary>
@@ -499,7 +494,7 @@ namespace UnityEngine
             foreach (BoxCollider box in Candidates(layerMask, queryTriggerInteraction))
             {
                 float distance = box.Entry(origin, dir, maxDistance);
-                if (distance >= 0f) hits.Add(new RaycastHit { collider = box, distance = distance, point = origin + dir * distance });
+                if (distance >= 0f) hits.Add(new RaycastHit { collider = box, distance = distance });
             }
             return hits.ToArray();
         }
@@ -519,7 +514,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -620,14 +614,6 @@ namespace UnityEngine
         private static float Wrap(float degrees) => (degrees % 360f + 360f) % 360f;
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return dot > 0.999999f ? 0f : MathF.Acos(dot) * 2f * 180f / MathF.PI;
-        }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
