@@ -74,6 +74,12 @@ internal sealed partial class CartVault : MonoBehaviour
             {
                 continue;
             }
+            // The money carrier's value arrives as the synced stored total instead.
+            var tiny = item.GetComponent<TinyContent>();
+            if (tiny && tiny.IsMoney)
+            {
+                continue;
+            }
             if (!(GameAccess.HostKinematic(item) ?? false))
             {
                 continue;
