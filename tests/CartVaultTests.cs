@@ -186,7 +186,7 @@ namespace PocketCart.Tests
         }
 
         [Fact]
-        public void TheHostSendsStoredTotalsTwiceASecondAndClientsTakeThemOnlyFromTheMaster()
+        public void TheHostSendsStoredTotalsTwiceASecondAndClientsShowThemOnceTakingThemOnlyFromTheMaster()
         {
             Host.Level(multiplayer: true);
             PhysGrabCart cart = Host.Cart();
@@ -205,18 +205,20 @@ namespace PocketCart.Tests
             Assert.Equal(new object[] { 0, 90 }, totals[^1].Parameters);
             Assert.Contains(Carrier(cart).GetComponent<PhotonView>().Sent, rpc => rpc.Method == "DollarValueSetRPC" && (float)rpc.Parameters[0] == 90f);
 
+            // The client sees the host's money carrier, kinematic in the bay, and its synced total.
             Host.Level(multiplayer: true, master: false);
             cart = Host.Cart();
             view = cart.GetComponent<PhotonView>();
-            view.RPC("PocketDimensionSyncStoredTotals", RpcTarget.All, 1, 300);
-            Host.Run(0.1f);
+            TinyFactory.Spawn(Host.Surplus, "Valuables/Valuable Surplus Small", cart.physGrabInCart.transform.position, Vector3.one, view.ViewID, true, 90f).rb.isKinematic = true;
+            view.RPC("PocketDimensionSyncStoredTotals", RpcTarget.All, 0, 90);
+            Host.Run(0.3f);
             Assert.Equal(0, cart.valueScreen.value);
             Photon.Realtime.Player me = PhotonNetwork.LocalPlayer;
             PhotonNetwork.LocalPlayer = PhotonNetwork.MasterClient;
-            view.RPC("PocketDimensionSyncStoredTotals", RpcTarget.All, 1, 300);
+            view.RPC("PocketDimensionSyncStoredTotals", RpcTarget.All, 0, 90);
             PhotonNetwork.LocalPlayer = me;
             Host.Run(0.1f);
-            Assert.Equal(300, cart.valueScreen.value);
+            Assert.Equal(90, cart.valueScreen.value);
         }
 
         [Fact]
@@ -304,6 +306,7 @@ namespace PocketCart.Tests
             Assert.Equal(Host.Truck.transform.position, cart.transform.position);
             Assert.Equal(new Vector3(20f, 0.5f, 0f), money.transform.position);
             Assert.Equal(0, cart.valueScreen.value);
+            Assert.Equal(4, Detached());
         }
 
         [Fact]
@@ -394,11 +397,12 @@ namespace PocketCart.Tests
             return body;
         }
 
-        /// <summary>How many stored bodies there are, once all are detached.</summary>
+        /// <summary>How many stored bodies there are, once all are detached and, 2 s on, still released.</summary>
         private static int Detached()
         {
+            Host.Run(2f);
             TinyContent[] stored = Object.FindObjectsOfType<TinyContent>();
-            Assert.All(stored, content => Assert.True(Host.Field<TinyContent, bool>(content, "_detached")));
+            Assert.All(stored, content => Assert.True(Host.Field<TinyContent, bool>(content, "_detached") && !content.GetComponent<Rigidbody>().isKinematic));
             return stored.Length;
         }
 

@@ -107,5 +107,12 @@ internal sealed class TinyContent : MonoBehaviour
         }
     }
 
-    internal void Detach() => _detached = true;
+    internal void Detach()
+    {
+        _detached = true;
+        if (_body)
+        {
+            ParkedBody.Free(_body);
+        }
+    }
 }
