@@ -222,6 +222,9 @@ namespace BepInEx.Configuration
 
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
+        /// <summary>Raised once a Reload has read the whole file.</summary>
+        public event EventHandler ConfigReloaded;
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
             Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
@@ -256,6 +259,7 @@ namespace BepInEx.Configuration
                 if (Entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
                 else OrphanedEntries[definition] = value;
             }
+            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes sections in the order they were first bound, orphans after them.</summary>

@@ -70,11 +70,29 @@ namespace PocketCart.Tests
             Assert.StartsWith("PocketCartの全機能", ModConfig.Enabled.Description.Description);
             Assert.Contains("ポケットカートを有効化 = false", text);
 
-            // The reload itself saves nothing, so the language change must save the new keys.
-            File.WriteAllText(Host.ConfigPath, text.Replace("日本語", "English"));
+            // A value changed in the same save as the language is read under its old key, which
+            // leaves the file; a switch back moves them again, and a later save and reload change nothing.
+            text = Edit(text.Replace("日本語", "English").Replace("カート破壊防止 = true", "カート破壊防止 = false"));
+            Assert.False(ModConfig.Enabled.Value || ModConfig.RescueCarts.Value);
+            Assert.Contains("Enabled = false", text);
+            Assert.Contains("Rescue Carts = false", text);
+            Assert.Equal(5, Regex.Matches(text, " = ").Count);
+            text = Edit(text.Replace("English", "日本語"));
+            Assert.Contains("カート破壊防止 = false", text);
+            Assert.Equal(5, Regex.Matches(text, " = ").Count);
+            ModConfig.Enabled.Value = true;
+            Assert.Equal(5, Regex.Matches(Edit(File.ReadAllText(Host.ConfigPath)), " = ").Count);
+            Assert.True(ModConfig.Enabled.Value);
+            Assert.False(ModConfig.RescueCarts.Value);
+        }
+
+        /// <summary>Saves the file as an editor would and lets the live reload take it; returns the file after.</summary>
+        private static string Edit(string text)
+        {
+            File.WriteAllText(Host.ConfigPath, text);
             Engine.Frame(0.6f);
             Engine.Frame(0.6f);
-            Assert.Contains("Enabled = false", File.ReadAllText(Host.ConfigPath));
+            return File.ReadAllText(Host.ConfigPath);
         }
 
         /// <summary>Loads the plug-in over a file an older version saved; returns the file after the load.</summary>

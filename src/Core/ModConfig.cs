@@ -78,8 +78,6 @@ namespace PocketCart.Core
         internal static void Bind(ConfigFile cfg)
         {
             _file = cfg;
-            // This makes Bind repeatable without duplicate entries in the re-label list.
-            Localized.Clear();
 
             // Keys this file already holds, remembered before binding so a setting's
             // value saved under a foreign language's key can still seed its new key.
@@ -89,6 +87,38 @@ namespace PocketCart.Core
             // Values in the file that no entry is bound to yet. The property is reached reflectively, so a
             // BepInEx that renames it only loses the carrying over.
             _saved = entries?.GetValue(cfg) as Dictionary<ConfigDefinition, string>;
+            BindAll(cfg);
+
+            // Written once, with every setting under its current key.
+            cfg.Save();
+
+            // A language change renames and re-describes the bound settings.
+            // Re-label the existing entries in place instead of rebinding them.
+            Language.SettingChanged += (_, __) => ApplyLanguage();
+            // Incremented atomically because ActivationRevision is read with Volatile, possibly
+            // from another thread.
+            Enabled.SettingChanged += (_, __) => Interlocked.Increment(ref _activationRevision);
+
+            // A reload that switched the language mid-file leaves the lines after it, under the old
+            // keys, as orphans; they are carried over and dropped as at load, and only then saved.
+            cfg.ConfigReloaded += (_, __) =>
+            {
+                int left = _saved?.Count ?? 0;
+                BindAll(cfg);
+                if (_saved != null && _saved.Count < left)
+                {
+                    cfg.Save();
+                }
+            };
+
+            // Picks up edits made to the file while the game runs.
+            _reload = new LiveConfigReload(cfg, ex => Plugin.Log.LogWarning("Config reload postponed: " + ex.Message));
+        }
+
+        private static void BindAll(ConfigFile cfg)
+        {
+            // This makes Bind repeatable without duplicate entries in the re-label list.
+            Localized.Clear();
 
             // Nothing is written while the settings are bound; the file is saved once afterwards.
             bool autoSave = cfg.SaveOnConfigSet;
@@ -128,19 +158,6 @@ namespace PocketCart.Core
                 // Restored even if a Bind throws, so later changes are saved as before.
                 cfg.SaveOnConfigSet = autoSave;
             }
-
-            // Written once, with every setting under its current key.
-            cfg.Save();
-
-            // A language change renames and re-describes the bound settings.
-            // Re-label the existing entries in place instead of rebinding them.
-            Language.SettingChanged += (_, __) => ApplyLanguage();
-            // Incremented atomically because ActivationRevision is read with Volatile, possibly
-            // from another thread.
-            Enabled.SettingChanged += (_, __) => Interlocked.Increment(ref _activationRevision);
-
-            // Picks up edits made to the file while the game runs.
-            _reload = new LiveConfigReload(cfg, ex => Plugin.Log.LogWarning("Config reload postponed: " + ex.Message));
         }
 
         // Moves every localized setting to its key and description in the chosen language.
