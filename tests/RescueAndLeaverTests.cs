@@ -100,6 +100,7 @@ namespace PocketCart.Tests
             stats.PlayerInventoryUpdate("gone", "Gun", 0, true);
             stats.PlayerInventoryUpdate("gone", "Drone", 1, true);
             stats.PlayerInventoryUpdate("stay", "Gun", 2, true);
+            ReleaseProbe probe = gun.gameObject.AddComponent<ReleaseProbe>();
             UnityEngine.Object.Destroy(gone.gameObject);
             Host.TakeLog();
 
@@ -116,6 +117,7 @@ namespace PocketCart.Tests
                 Assert.Equal(RpcTarget.All, Assert.Single(item.GetComponent<PhotonView>().Sent).Target);
                 Assert.True(Host.Field<ItemEquippable, bool>(item, "isForceUnequipping"));
             }
+            Assert.True(probe.Forced);
             Assert.Equal((0, -1), (kept.inventorySpot, loose.inventorySpot));
             Assert.False(AtTruck(kept) || AtTruck(loose));
             Assert.Equal("".GetHashCode(), stats.playerInventorySpot1["gone"]);
@@ -232,6 +234,16 @@ namespace PocketCart.Tests
             item.ownerViewId = owner.photonView.ViewID;
             Host.Field<ItemAttributes, string>(item.gameObject.AddComponent<ItemAttributes>(), "instanceName") = name;
             return item;
+        }
+
+        /// <summary>Sees, as the release RPC runs on the host, whether the item is marked force-unequipped.</summary>
+        private sealed class ReleaseProbe : MonoBehaviour
+        {
+            internal bool Forced;
+
+            [PunRPC]
+            public void RPC_UpdateItemState(int state, int spot, int ownerId) =>
+                Forced = Host.Field<ItemEquippable, bool>(GetComponent<ItemEquippable>(), "isForceUnequipping");
         }
 
         private static void Leave() => new GameObject("Network Manager").AddComponent<NetworkManager>().OnPlayerLeftRoom(new Player(2));

@@ -94,12 +94,12 @@ namespace PocketCart.Core
                         continue;
                     }
 
-                    // An equipped item without an owner: set its state on everyone, mark it force-unequipped and
+                    // An equipped item without an owner: mark it force-unequipped, set its state on everyone and
                     // stop its deactivate reset before moving it.
                     // Nobody else clears the stale equip record once the player is gone.
+                    ForceUnequipField?.SetValue(item, true);
                     view.RPC("RPC_UpdateItemState", RpcTarget.All, new object[] { 3, -1, local.photonView.ViewID });
 
-                    ForceUnequipField?.SetValue(item, true);
                     body.OverrideDeactivateReset();
 
                     // Raise each further item a little so several returned at once

@@ -150,7 +150,7 @@ internal static class TinyFactory
 
         var cosmetic = replacement.GetComponent<CosmeticWorldObject>();
         var sourceCosmetic = source.GetComponent<CosmeticWorldObject>();
-        if (!cosmetic || cosmetic.rarity != sourceCosmetic.rarity)
+        if (!cosmetic != !sourceCosmetic || cosmetic && cosmetic.rarity != sourceCosmetic.rarity)
         {
             replacement.DestroyPhysGrabObject();
             throw new InvalidOperationException("Cosmetic prefab type/rarity mismatch: " + path);
