@@ -12,11 +12,11 @@ using UnityEngine.SceneManagement;
 
 namespace PocketCart
 {
-    [BepInPlugin("com.sybelio.pocket_cart", "Pocket Cart", "2.2.0")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
     // Not to be loaded alongside the old pocket-dimension cart mod.
     [BepInIncompatibility("empress.repo.pocketdimensioncart")]
     // When RepoLateJoin is loaded, cart rescue and the leaver item release are left to it.
-    [BepInDependency("repolatejoin.unified", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PluginInfo.LateJoinGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;
@@ -26,7 +26,7 @@ namespace PocketCart
         /// before this plugin, so its entry is already listed when this runs.
         /// </summary>
         internal static readonly bool LateJoinLoaded =
-            Chainloader.PluginInfos.ContainsKey("repolatejoin.unified");
+            Chainloader.PluginInfos.ContainsKey(PluginInfo.LateJoinGuid);
 
         private void Awake()
         {
@@ -35,7 +35,7 @@ namespace PocketCart
             // patches read ModConfig from their first call.
             ModConfig.Bind(Config);
             GameAccess.Resolve();
-            PatchInstaller.InstallAll(new Harmony("com.sybelio.pocket_cart"));
+            PatchInstaller.InstallAll(new Harmony(PluginInfo.Guid));
             // Hidden and kept across scene loads, so Update keeps polling the config and cart
             // rescue in every scene.
             // HideAndDontSave together with DontDestroyOnLoad keeps the runner alive, and its
@@ -52,7 +52,7 @@ namespace PocketCart
                 // still loaded.
                 if (mode == LoadSceneMode.Single) VaultRegistry.Reset();
             };
-            Log.LogInfo("Pocket Cart 2.2.0 ready - tiny cart-local storage" +
+            Log.LogInfo(PluginInfo.Name + " " + PluginInfo.Version + " ready - tiny cart-local storage" +
                         " (host-authoritative)." +
                         (LateJoinLoaded
                             ? " RepoLateJoin found: cart rescue / leaver items left to it."
