@@ -15,7 +15,7 @@ namespace PocketCart.Core
         /// Four prefixes: two keep stored items from being added to the map, and two remove markers
         /// that were created anyway.
         /// </summary>
-        internal static void Install(HarmonyLib.Harmony harmony)
+        internal static void Install(Harmony harmony)
         {
             harmony.Patch(AccessTools.Method(typeof(Map), "AddValuable"), prefix: new HarmonyMethod(typeof(TinyMapVisibility), nameof(AddValuable)));
             harmony.Patch(AccessTools.Method(typeof(Map), "AddCustom"), prefix: new HarmonyMethod(typeof(TinyMapVisibility), nameof(AddCustom)));
@@ -41,7 +41,7 @@ namespace PocketCart.Core
             object[] data = view ? view.InstantiationData : null;
             // An object spawned with this tag at index 3 of at least nine values counts as stored
             // even without a TinyContent parent.
-            return data != null && data.Length >= 9 && data[3] as string == "PocketCart.Tiny.v2";
+            return data != null && data.Length >= 9 && data[3] as string == TinyContent.Marker;
         }
 
         /// <summary>
