@@ -1,10 +1,11 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace PocketCart.Core;
 
 internal sealed partial class CartVault : MonoBehaviour
 {
-    private readonly System.Collections.Generic.List<PhysGrabObject> _wanted = new();
+    private readonly List<PhysGrabObject> _wanted = new();
     private const float CloakInterval = 0.1f;
     private float _nextCloak;
 
@@ -61,7 +62,7 @@ internal sealed partial class CartVault : MonoBehaviour
 
     /// <summary>Non-host twin of the host's Slots walk. Kinematic valuable sitting in
     /// this cart's bay is how the guest sees which items the host has moored inside.</summary>
-    private void CollectHostPresented(System.Collections.Generic.List<PhysGrabObject> into)
+    private void CollectHostPresented(List<PhysGrabObject> into)
     {
         var bodies = GameAccess.AllBodies();
         if (bodies == null)

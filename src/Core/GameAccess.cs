@@ -158,7 +158,7 @@ namespace PocketCart.Core
 
         internal static bool? HostKinematic(PhysGrabObject body)
         {
-            return _hostKinematic == null || !body ? (bool?)null : _hostKinematic(body);
+            return _hostKinematic == null || !body ? null : _hostKinematic(body);
         }
 
         // ---- Round bodies -------------------------------------------------------------------------

@@ -98,7 +98,7 @@ internal static class TinyFactory
             // field.
             foreach (var field in typeof(ValuableDirector).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                if (field.GetValue(director) is not System.Collections.IList entries)
+                if (field.GetValue(director) is not IList entries)
                 {
                     continue;
                 }
