@@ -579,10 +579,10 @@ namespace PocketCart.Core
                 VaultRegistry.ClearHeld(slot.Key);
                 if (slot.Item)
                 {
-                    var detach = slot.Item.GetComponent<TinyContent>();
-                    if (detach)
+                    var tiny = slot.Item.GetComponent<TinyContent>();
+                    if (tiny)
                     {
-                        detach.Detach();
+                        tiny.Detach();
                     }
                 }
             }

@@ -81,12 +81,12 @@ namespace PocketCart.Core
 
             // Keys this file already holds, remembered before binding so a setting's
             // value saved under a foreign language's key can still seed its new key.
-            var entries = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.NonPublic);
+            var orphaned = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.NonPublic);
             // Values read from the file that no bound setting has claimed yet. If the property
             // cannot be read this is null, and no old value is carried over.
             // Values in the file that no entry is bound to yet. The property is reached reflectively, so a
             // BepInEx that renames it only loses the carrying over.
-            _saved = entries?.GetValue(cfg) as Dictionary<ConfigDefinition, string>;
+            _saved = orphaned?.GetValue(cfg) as Dictionary<ConfigDefinition, string>;
             BindAll(cfg);
 
             // Written once, with every setting under its current key.
@@ -230,10 +230,10 @@ namespace PocketCart.Core
             foreach (var definition in alias)
             {
                 // The current name is skipped so its own saved value is not dropped from the file.
-                if (!definition.Equals(key) && _saved != null && _saved.TryGetValue(definition, out string text2))
+                if (!definition.Equals(key) && _saved != null && _saved.TryGetValue(definition, out string savedText))
                 {
                     // The first match wins. Language keys are tried before the older section names.
-                    orphan ??= text2;
+                    orphan ??= savedText;
                     _saved.Remove(definition);
                 }
             }

@@ -133,12 +133,12 @@ internal static class TinyFactory
             return null;
         }
 
-        var optionalValue = source.GetComponent<ValuableObject>();
+        var valuable = source.GetComponent<ValuableObject>();
         var box = source.GetComponent<ItemValuableBox>();
         var notValuable = source.GetComponent<NotValuableObject>();
         // The value comes from the valuable, else the box, else 0; health is -1 when there is no
         // NotValuableObject.
-        var value = optionalValue ? TinyContent.Current(optionalValue) : box ? box.CurrentValue : 0f;
+        var value = valuable ? TinyContent.Current(valuable) : box ? box.CurrentValue : 0f;
         var hp = notValuable ? (int)AccessTools.Field(typeof(NotValuableObject), "healthCurrent").GetValue(notValuable) : -1;
         // Factor is 1e-7, so a scale of (2, 1, 1) becomes (2e-7, 1e-7, 1e-7).
         var scale = source.transform.localScale * TinyContent.Factor;
