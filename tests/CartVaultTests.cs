@@ -63,7 +63,7 @@ namespace PocketCart.Tests
             Assert.False(kept[9]);
             Host.Run(0.8f);
             Assert.False(kept[7]);
-            Assert.Equal(20, cart.GetComponent<CartVault>().LegacyStoredValue);
+            Assert.Equal(20, cart.GetComponent<CartVault>().StoredValue);
 
             // Once the carrier is committed to extraction nothing more goes in.
             Host.Field<ValuableObject, bool>(Carrier(cart).GetComponent<ValuableObject>(), "committedToExtraction") = true;
@@ -71,7 +71,7 @@ namespace PocketCart.Tests
             Host.Drop(cart, late);
             Host.Run(1f);
             Assert.True(late);
-            Assert.Equal(20, cart.GetComponent<CartVault>().LegacyStoredValue);
+            Assert.Equal(20, cart.GetComponent<CartVault>().StoredValue);
             claims.Remove(Body(5));
         }
 
@@ -271,7 +271,7 @@ namespace PocketCart.Tests
             cart.gameObject.SetActive(false);
             Host.Run(0.5f);
             Assert.Equal(far, money.transform.position);
-            Assert.Equal(50, cart.GetComponent<CartVault>().LegacyStoredValue);
+            Assert.Equal(50, cart.GetComponent<CartVault>().StoredValue);
         }
 
         [Fact]
@@ -284,7 +284,7 @@ namespace PocketCart.Tests
             Stash(cart, 50f);
             CartVault vault = cart.GetComponent<CartVault>();
             cart.gameObject.SetActive(false);
-            Assert.Equal(0, vault.LegacyStoredValue);
+            Assert.Equal(0, vault.StoredValue);
             Assert.Equal(2, Detached());
 
             cart = Host.Cart(new Vector3(10f, 0f, 0f));

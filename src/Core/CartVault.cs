@@ -27,7 +27,7 @@ namespace PocketCart.Core
         }
 
         private static readonly int[] SpillCellOrder = { 4, 1, 3, 5, 7, 0, 2, 6, 8 };
-        private int _legacyStoredValue;
+        private int _storedValue;
 
         private readonly List<Slot> _slots = new List<Slot>();
         private readonly Dictionary<int, float> _settleSince = new Dictionary<int, float>();
@@ -56,10 +56,10 @@ namespace PocketCart.Core
 
         internal int ViewId { get; private set; }
 
-        // Legacy stored-value mirror.
-        internal int LegacyStoredValue
+        // Stored-value mirror.
+        internal int StoredValue
         {
-            get { return _legacyStoredValue; }
+            get { return _storedValue; }
         }
 
         // Mirrors the host's stored value. Only the master client may set it;
@@ -70,7 +70,7 @@ namespace PocketCart.Core
             // Only the master client may set the stored totals.
             if (!SemiFunc.IsMultiplayer() || info.Sender == PhotonNetwork.MasterClient)
             {
-                _legacyStoredValue = Mathf.Max(0, value);
+                _storedValue = Mathf.Max(0, value);
             }
         }
 
@@ -197,11 +197,11 @@ namespace PocketCart.Core
                 }
             }
             _carrier.Tick(_cart, now);
-            _legacyStoredValue = _carrier.Value;
+            _storedValue = _carrier.Value;
             if (SemiFunc.IsMultiplayer() && now >= _nextTotalsSync)
             {
                 _nextTotalsSync = now + 0.5f;
-                GetComponent<PhotonView>().RPC("PocketDimensionSyncStoredTotals", RpcTarget.Others, _slots.Count, _legacyStoredValue);
+                GetComponent<PhotonView>().RPC("PocketDimensionSyncStoredTotals", RpcTarget.Others, _slots.Count, _storedValue);
             }
         }
 
@@ -588,7 +588,7 @@ namespace PocketCart.Core
             }
             _slots.Clear();
             _settleSince.Clear();
-            _legacyStoredValue = 0;
+            _storedValue = 0;
             _carrier.Detach();
         }
 

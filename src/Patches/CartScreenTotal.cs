@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PocketCart.Patches
 {
-    // Adds a vault's cloaked and legacy stored value to its cart screen's total.
+    // Adds a vault's cloaked and stored value to its cart screen's total.
     internal static class CartScreenTotal
     {
         private static bool _warned;
@@ -20,9 +20,9 @@ namespace PocketCart.Patches
             try
             {
                 var v = VaultRegistry.FindByScreen(__instance);
-                // The legacy stored value is added on top of the cloaked value, so both count
+                // The stored value is added on top of the cloaked value, so both count
                 // toward the total the screen shows.
-                if (v != null) newValue += v.CloakedValue() + v.LegacyStoredValue;
+                if (v != null) newValue += v.CloakedValue() + v.StoredValue;
             }
             catch (Exception e)
             {
