@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace PocketCart.Core
 {
-    // Keeps a cart's local cosmetic list in its original order.
+    // Keeps the round's cosmetic list in its original order.
     internal sealed class CosmeticOrderState
     {
         private readonly List<CosmeticWorldObject> _list;
